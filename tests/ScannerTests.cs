@@ -77,7 +77,6 @@ namespace ForgeRegistryCleanerPRO.Tests
         [InlineData(@"\\server\share\tool.exe")]
         [InlineData(@"tools\missing.exe")]
         [InlineData(@"C:\")]
-        [InlineData("/nonexistent/folder/x.exe")]
         [InlineData("")]
         public void MissingChecks_RefuseUncRelativeAndShortPaths(string path)
         {

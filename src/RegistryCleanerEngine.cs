@@ -646,10 +646,11 @@ namespace ForgeRegistryCleanerPRO
             };
             using (var p = Process.Start(psi))
             {
-                // -1 stands for a process that could not be started. After at most 10 seconds of
-                // waiting, the process exit code is returned.
+                // -1 stands for a process that could not be started. Otherwise the method waits
+                // until reg.exe has finished, so a large export or import is not cut short, and
+                // returns its exit code.
                 if (p == null) return -1;
-                p.WaitForExit(10000);
+                p.WaitForExit();
                 return p.ExitCode;
             }
         }

@@ -93,6 +93,33 @@ namespace ForgeRegistryCleanerPRO.Tests
         }
 
         [Fact]
+        public void CleanWithBackup_WaitsForARegExeThatTakesLongerThanTenSeconds()
+        {
+            // A reg.exe ahead on PATH that waits 11 s before handing on to the stand-in, as the
+            // export of a large key does.
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "langsam_" + Guid.NewGuid().ToString("N"))).FullName;
+            string path = Environment.GetEnvironmentVariable("PATH");
+            File.WriteAllText(Path.Combine(dir, "reg.exe"), "#!/bin/sh\nsleep 11\nPATH='" + path + "'\nexec mono \"$(command -v reg.exe)\" \"$@\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + dir + "/reg.exe\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                string root = NewKey();
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(root)) k.SetValue("Tool", @"C:\Alt\tool.exe");
+
+                CleanResult r = RegistryCleanerEngine.CleanIssues(new[] { Issue(root, "Tool", IssueTargetKind.RegistryValue) },
+                    true, RegistryCleanMode.StandardDelete, null, null);
+
+                Assert.Contains("\"Tool\"=", File.ReadAllText(r.BackupFilePath, Encoding.Unicode));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void CleanWithBackup_OfVanishedKeysWritesNoFile()
         {
             int before = RegistryCleanerEngine.ListBackups().Count;

@@ -626,9 +626,10 @@ namespace ForgeRegistryCleanerPRO
 
             // Keeps the issue's Selected flag in step with a checkbox the user clicks. Ticking a
             // checkbox marks an issue for cleaning, while highlighting a row only chooses what the
-            // details box shows.
+            // details box shows. While a scan or clean runs the flags stay as they are, so the
+            // worker and the list rebuilt after it see the same selection.
             _lvIssues.ItemChecked += (sender, e) => {
-                if (_suppressItemCheck) return;
+                if (_suppressItemCheck || _isBusy) return;
                 RegistryIssue issue = e.Item.Tag as RegistryIssue;
                 if (issue != null) issue.Selected = e.Item.Checked;
                 UpdateCleanButtonState();

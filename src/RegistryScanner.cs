@@ -311,7 +311,7 @@ namespace ForgeRegistryCleanerPRO
         private static void ScanAppPaths(List<RegistryIssue> issues, HashSet<string> seenIds)
         {
             // The current user's App Paths are scanned on every OS. The machine-wide ones are
-            // scanned only on a 64-bit OS, in both views.
+            // scanned in both views on a 64-bit OS, and in the 32-bit view otherwise.
             ScanAppPathsHive(RegistryHive.CurrentUser, RegistryView.Default, "HKEY_CURRENT_USER",
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths", issues, seenIds);
 
@@ -320,6 +320,11 @@ namespace ForgeRegistryCleanerPRO
                 ScanAppPathsHive(RegistryHive.LocalMachine, RegistryView.Registry64, "HKEY_LOCAL_MACHINE",
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths", issues, seenIds);
                 ScanAppPathsHive(RegistryHive.LocalMachine, RegistryView.Registry32, "HKEY_LOCAL_MACHINE (WOW6432)",
+                    @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths", issues, seenIds);
+            }
+            else
+            {
+                ScanAppPathsHive(RegistryHive.LocalMachine, RegistryView.Registry32, "HKEY_LOCAL_MACHINE",
                     @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths", issues, seenIds);
             }
         }

@@ -241,7 +241,7 @@ namespace ForgeRegistryCleanerPRO
             };
 
             ToolTip ttDon = new ToolTip();
-            ttDon.SetToolTip(btnGlobalDonate, "Helft mir dabei, einen stärkeren PC zu finanzieren. So kann ich Ollama und lokale KI-Modelle laufen lassen und für euch in Zukunft noch bessere Tools und Erweiterungen bauen. Jeder Beitrag zählt, danke euch!");
+            ttDon.SetToolTip(btnGlobalDonate, SupportDialog.DonationText);
 
             _lblStatus = new Label {
                 Dock = DockStyle.Fill,
@@ -803,7 +803,7 @@ namespace ForgeRegistryCleanerPRO
 
             Label lblBody = new Label
             {
-                Text = "Helft mir dabei, einen stärkeren PC zu finanzieren. So kann ich Ollama und lokale KI-Modelle laufen lassen und für euch in Zukunft noch bessere Tools und Erweiterungen bauen. Jeder Beitrag zählt, danke euch!",
+                Text = SupportDialog.DonationText,
                 Font = new Font("Segoe UI", 10.5f),
                 ForeColor = Theme.TextWhite,
                 Location = new Point(26, 62),

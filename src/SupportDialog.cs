@@ -35,6 +35,6 @@ namespace ForgeRegistryCleanerPRO {
         /// If that fails, a message box shows the address so it can be opened by hand. The method
         /// is static, so it can be called without creating the dialog.
         /// </summary>
-        public static void OpenDonationPage() { try { Process.Start(new ProcessStartInfo { FileName = DonationUrl, UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show("Link konnte nicht im Browser geöffnet werden:\r\nhttps://donate.example/support\r\n\r\n" + ex.Message, "Hinweis", MessageBoxButtons.OK, MessageBoxIcon.Information); } }
+        public static void OpenDonationPage() { try { Process.Start(new ProcessStartInfo { FileName = DonationUrl, UseShellExecute = true }); } catch (Exception ex) { MessageBox.Show("Link konnte nicht im Browser geöffnet werden:\r\n" + DonationUrl + "\r\n\r\n" + ex.Message, "Hinweis", MessageBoxButtons.OK, MessageBoxIcon.Information); } }
     }
 }
